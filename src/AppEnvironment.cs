@@ -2,7 +2,7 @@ public class AppEnvironment
 {
     public static string serverUrl()
     {
-        return "https://updates.example";
+        return System.Environment.GetEnvironmentVariable("OC_SERVER_URL") ?? "https://updates.example";
     }
 
     public static unsafe string ReadAnsiString(sbyte* orig)

@@ -118,5 +118,53 @@ namespace OCUpdater
             bgw_.WorkerReportsProgress = true;
             bgw_.RunWorkerAsync();
         }
+
+        /// <summary>
+        /// Replaces the designer's placeholder before the window is first shown.
+        /// </summary>
+        private void AppMain_Load(object sender, System.EventArgs e)
+        {
+            lblStatus.Text = "Preparing the update...";
+        }
+
+        /// <summary>
+        /// Runs on the worker thread; errors are not caught here, BackgroundWorker hands them to
+        /// updateComplete.
+        /// </summary>
+        private void downloadAndApplyUpdate(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            while (isOperationsCenterRunning())
+            {
+                bgw_.ReportProgress(0, "Waiting for the Operations Center to close...");
+                System.Threading.Thread.Sleep(1000);
+            }
+
+            bgw_.ReportProgress(30, "Downloading the update...");
+            string lExeName = "ELDADEX Operations Center.exe";
+            string lExePath = AppEnvironment.master_app_workdir + lExeName;
+            string lTempPath = lExePath + ".download";
+            System.IO.Directory.CreateDirectory(AppEnvironment.master_app_workdir);
+            using (System.Net.WebClient lClient = new System.Net.WebClient())
+            {
+                lClient.DownloadFile(AppEnvironment.serverUrl() + "/" + lExeName, lTempPath);
+            }
+
+            bgw_.ReportProgress(80, "Applying the update...");
+            System.IO.File.Delete(lExePath);
+            System.IO.File.Move(lTempPath, lExePath);
+        }
+
+        /// <summary>
+        /// On failure the window stays open with the error; on success it closes, so Main returns.
+        /// </summary>
+        private void updateComplete(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                lblStatus.Text = "Update failed: " + e.Error.Message;
+                return;
+            }
+            this.Close();
+        }
     }
 }
