@@ -137,12 +137,12 @@ namespace msclr
 
             private void cleanup()
             {
-                // m_ptr is not cleared after freeing, so this check does not stop a second free if
-                // cleanup runs twice; SuppressFinalize in Dispose keeps the finalizer from doing
-                // so.
+                // m_ptr is cleared after freeing, so this check stops a second free if cleanup
+                // runs twice.
                 if (m_ptr != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(m_ptr);
+                    m_ptr = IntPtr.Zero;
                 }
             }
 

@@ -47,6 +47,16 @@ namespace OCUpdater.Tests
         }
 
         [Fact]
+        public unsafe void MarshalContextDisposedTwiceFreesTheStringOnce()
+        {
+            char* lPtr;
+            marshal_context lContext = new marshal_context();
+            lContext._clean_up_list.AddLast(new NativeStringHolder(&lPtr, "Updater"));
+            lContext.Dispose();
+            lContext.Dispose();
+        }
+
+        [Fact]
         public void NativeAnsiStringHolderReleasesThroughModule1()
         {
             new NativeAnsiStringHolder().Dispose();
