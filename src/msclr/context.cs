@@ -80,12 +80,12 @@ namespace msclr
 
             private unsafe void destroy()
             {
-                Module1.ahr((void*)_ptr);
+                Marshal.FreeHGlobal((IntPtr)_ptr);
             }
 
             private unsafe void finalizeBuffer()
             {
-                Module1.ahr((void*)_ptr);
+                Marshal.FreeHGlobal((IntPtr)_ptr);
             }
 
             /// <summary>
@@ -96,7 +96,7 @@ namespace msclr
             {
                 if (disposing)
                 {
-                    Module1.ahr((void*)_ptr);
+                    Marshal.FreeHGlobal((IntPtr)_ptr);
                 }
                 else
                 {

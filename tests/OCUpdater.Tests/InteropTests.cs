@@ -57,7 +57,7 @@ namespace OCUpdater.Tests
         }
 
         [Fact]
-        public void NativeAnsiStringHolderReleasesThroughModule1()
+        public void NativeAnsiStringHolderReleasesItsBuffer()
         {
             new NativeAnsiStringHolder().Dispose();
         }
