@@ -29,12 +29,10 @@ namespace OCUpdater
 
         private bool isOperationsCenterRunning()
         {
-            bool lRetVal = false;
             // Matches the process name without an extension, so a renamed executable or a
             // differently named process is not counted.
             int lInstanceCount = System.Diagnostics.Process.GetProcessesByName("ELDADEX Operations Center").Length;
-            lRetVal = (lInstanceCount > 0);
-            return lRetVal;
+            return lInstanceCount > 0;
         }
 
         private System.Windows.Forms.Label label1;
